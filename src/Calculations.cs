@@ -70,6 +70,12 @@ namespace Brimerel.MIP.Reader.Calculations
             return ParentItem.Keys.Where(well => PlateLayout.Groups.GetValueOrDefault(well) == ((ResultStep)Step).Group).ToList();
         }
 
+        // The wells present in every input.
+        protected IEnumerable<string> InputWells()
+        {
+            return InputItems[0].Keys.Where(well => InputItems.All(input => input.ContainsKey(well)));
+        }
+
         protected double GroupMean()
         {
             return GroupWells().Average(well => ParentItem[well][0]);
@@ -141,8 +147,7 @@ namespace Brimerel.MIP.Reader.Calculations
                 table.Columns.Add(((char)('A' + i)).ToString(), typeof(double));
             }
             table.Columns.Add("Result", typeof(double), Formula);
-            // Wells present in every input.
-            foreach (var well in InputItems[0].Keys.Where(w => InputItems.All(input => input.ContainsKey(w))))
+            foreach (var well in InputWells())
             {
                 var row = table.Rows.Add(InputItems.Select(input => (object)input[well][0]).ToArray());
                 Item[well] = new[] { (double)row["Result"] };
@@ -242,7 +247,7 @@ namespace Brimerel.MIP.Reader.Calculations
     {
         public override void Calculate()
         {
-            foreach (var well in InputItems[0].Keys.Where(w => InputItems.All(input => input.ContainsKey(w))))
+            foreach (var well in InputWells())
             {
                 Item[well] = InputItems.SelectMany(input => input[well]).ToArray();
             }
